@@ -120,9 +120,9 @@ namespace Outline.Legacy.Services
                     candidates,
                     cancellationToken,
                     responseLimit,
-                    exactCandidateHint: false,
-                    maximumAttemptMilliseconds: 0,
-                    allowHostedAlternate: false).ConfigureAwait(false)), maximumResponseBytes);
+                    exactCandidates: false,
+                    attemptTimeoutMilliseconds: 0,
+                    singleRoute: false).ConfigureAwait(false)), maximumResponseBytes);
             }
             catch (OperationCanceledException ex)
             {
@@ -562,9 +562,9 @@ namespace Outline.Legacy.Services
                 new[] { candidate },
                 cancellationToken,
                 responseLimit,
-                exactCandidateHint: true,
-                maximumAttemptMilliseconds: attemptTimeoutMilliseconds,
-                allowHostedAlternate: false).ConfigureAwait(false)), maximumResponseBytes);
+                exactCandidates: true,
+                attemptTimeoutMilliseconds: attemptTimeoutMilliseconds,
+                singleRoute: false).ConfigureAwait(false)), maximumResponseBytes);
         }
 
         /// <summary>
@@ -604,12 +604,12 @@ namespace Outline.Legacy.Services
                     method.Method.ToUpperInvariant(),
                     SanitizeHeaders(headers),
                     body,
-                    candidates: new[] { selectedRoute.SelectedCandidate },
+                    serverCandidates: new[] { selectedRoute.SelectedCandidate },
                     cancellationToken: cancellationToken,
                     maximumResponseBytes: responseLimit,
-                    exactCandidateHint: false,
-                    maximumAttemptMilliseconds: 0,
-                    allowHostedAlternate: true).ConfigureAwait(false)), maximumResponseBytes);
+                    exactCandidates: false,
+                    attemptTimeoutMilliseconds: 0,
+                    singleRoute: true).ConfigureAwait(false)), maximumResponseBytes);
             }
             catch (OperationCanceledException)
             {
@@ -877,10 +877,10 @@ namespace Outline.Legacy.Services
                     await created.StartAsync(
                         corePath,
                         stateDirectory,
-                        tunnelMtu: 1,
-                        ipv6: false,
+                        configVersion: 1,
+                        elevated: false,
                         cancellationToken: cancellationToken,
-                        startupTimeoutMilliseconds: startupWriteTimeoutMilliseconds).ConfigureAwait(false);
+                        startupWriteTimeoutMilliseconds: startupWriteTimeoutMilliseconds).ConfigureAwait(false);
                     // The core is published only after it has started successfully. A failed start
                     // disposes the partial client and leaves _core null.
                     _core = created;
