@@ -94,6 +94,14 @@ namespace OutlineLegacy
             if (WindowState == WindowState.Minimized) Hide();
         }
 
+        /// <summary>
+        /// The password reaches the view model only from here, so it takes no WPF type.
+        /// </summary>
+        private void PasswordBox_OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (_viewModel != null) _viewModel.Password = ((System.Windows.Controls.PasswordBox)sender).Password;
+        }
+
         private void RestoreWindow()
         {
             Show();

@@ -865,11 +865,7 @@ namespace Outline.Legacy.Services
                     try { existing.Dispose(); } catch { }
                     _core = null;
                 }
-                string corePath = System.IO.Path.Combine(
-                    AppDomain.CurrentDomain.BaseDirectory,
-                    "Runtime",
-                    Environment.Is64BitProcess ? "x64" : "x86",
-                    "FlClashCore.exe");
+                string corePath = CoreExecutablePath;
                 string stateDirectory = System.IO.Path.Combine(BrandConfig.DataDirectory, "control-plane-core");
                 CoreClient created = new CoreClient();
                 try
@@ -895,6 +891,22 @@ namespace Outline.Legacy.Services
             finally
             {
                 _startGate.Release();
+            }
+        }
+
+        /// <summary>
+        /// The proxy core beside the program, for this process's bitness; the main window's
+        /// connection starts the same executable.
+        /// </summary>
+        internal static string CoreExecutablePath
+        {
+            get
+            {
+                return System.IO.Path.Combine(
+                    AppDomain.CurrentDomain.BaseDirectory,
+                    "Runtime",
+                    Environment.Is64BitProcess ? "x64" : "x86",
+                    "FlClashCore.exe");
             }
         }
 
