@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 
+// The tests share the program's data directory (settings, manifest cache) and, under Mono, the
+// user's key store behind ProtectedData, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OutlineLegacy.Tests
 {
     /// <summary>
