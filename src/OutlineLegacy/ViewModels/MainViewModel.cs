@@ -48,7 +48,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         SignInCommand = new AsyncRelayCommand(SignInAsync);
         SignOutCommand = new AsyncRelayCommand(SignOutAsync);
         _connectCommand = new AsyncRelayCommand(() => IsConnected ? DisconnectAsync() : ConnectAsync(), CanToggleConnection);
-        SelectNodeCommand = new AsyncRelayCommand(SelectNodeAsync, parameter => IsConnected && parameter is NodeItemViewModel);
+        SelectNodeCommand = new AsyncRelayCommand(SelectNodeAsync, _ => IsConnected);
         TestDelayCommand = new AsyncRelayCommand(TestDelayAsync, () => IsConnected);
         DownloadUpdateCommand = new AsyncRelayCommand(DownloadUpdateAsync);
     }
