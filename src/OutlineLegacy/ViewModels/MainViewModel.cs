@@ -61,7 +61,6 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public AsyncRelayCommand DownloadUpdateCommand { get; }
     public ObservableCollection<NodeItemViewModel> Nodes { get; } = new ObservableCollection<NodeItemViewModel>();
 
-    public AppSettings Settings => _settings;
     public bool IsSignedIn => !string.IsNullOrEmpty(_authData);
     public bool IsSignedOut => !IsSignedIn;
     public string Email { get => _email; set => Set(ref _email, value ?? string.Empty, nameof(Email)); }
@@ -111,7 +110,6 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _settings = stored.Settings;
         Email = _settings.Email;
         SetAuthData(stored.AuthData);
-        OnPropertyChanged(nameof(Settings));
         try
         {
             var config = await _remoteConfig.FetchAsync();
