@@ -235,6 +235,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private async Task DisconnectAsync()
     {
+        StatusText = string.Empty;
         var core = ReleaseConnection();
         if (core != null)
         {
