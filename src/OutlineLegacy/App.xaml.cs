@@ -218,7 +218,7 @@ namespace OutlineLegacy
             {
                 // Recreates the directories before writing. Any failure is swallowed so the crash
                 // handlers never throw.
-                LegacyPaths.EnsureCreated();
+                Directory.CreateDirectory(LegacyPaths.LogDirectory);
                 File.AppendAllText(Path,
                     DateTimeOffset.Now.ToString("O") + " [" + stage + "] " + exception +
                     Environment.NewLine + Environment.NewLine);

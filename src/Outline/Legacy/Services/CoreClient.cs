@@ -138,14 +138,14 @@ namespace Outline.Legacy.Services
                 EnableRaisingEvents = true
             };
             _process.Exited += ProcessExited;
-            // When shell execute reuses an existing process, Start returns false, and this counts
-            // as a failure.
-            if (!_process.Start())
-            {
-                throw new InvalidOperationException("代理核心启动失败，请重启客户端后再试。");
-            }
             try
             {
+                // When shell execute reuses an existing process, Start returns false, and this
+                // counts as a failure.
+                if (!_process.Start())
+                {
+                    throw new InvalidOperationException("代理核心启动失败，请重启客户端后再试。");
+                }
                 Task connected = Task.Factory.FromAsync(
                     _pipe.BeginWaitForConnection,
                     _pipe.EndWaitForConnection,
@@ -670,7 +670,12 @@ namespace Outline.Legacy.Services
         private void ProcessExited(object sender, EventArgs eventArgs)
         {
             // Mark the session dead before EventHandler returns; NamedPipe.IsConnected can remain true.
-            Interlocked.Exchange(ref _connectionFaulted, 1);
+            // The first to mark it also releases the pipe and process, since a later fault then
+            // returns early.
+            if (Interlocked.Exchange(ref _connectionFaulted, 1) == 0)
+            {
+                StopProcess(false);
+            }
             FailPending(new InvalidOperationException("代理核心意外停止，请重新连接。"));
             var handler = CoreExited;
             if (handler != null)

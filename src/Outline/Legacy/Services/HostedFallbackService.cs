@@ -687,7 +687,7 @@ namespace Outline.Legacy.Services
                 ValidatedCandidateAttempt attempt = await TryValidatedCandidateAsync(
                     initial[index],
                     session.AllocateExactAttemptTimeout(
-                        initial.Count - index + (refreshCandidates == null ? 1 : 33),
+                        initial.Count - index + 1,
                         refreshCandidates != null),
                     session,
                     requestCandidate,

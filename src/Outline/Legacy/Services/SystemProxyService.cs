@@ -23,12 +23,12 @@ namespace Outline.Legacy.Services {
         /// Registry and change notification still run when the WinINet call fails, so the error is
         /// only thrown after the system state has been written.
         /// </summary>
-        public static void Enable(Int32 port, IEnumerable<String> bypassDomains = null) { if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException("port", "代理端口必须在 1 到 65535 之间。"); var bypass = String.Join (";", (bypassDomains ?? DefaultBypassDomains()).Where (item => !String.IsNullOrWhiteSpace (item))); var server = "127.0.0.1:" + port.ToString(); var applied = ApplyToAllConnections (ProxyTypeDirect | ProxyTypeProxy, server, bypass); WriteRegistry(true, server, bypass); NotifyChanged(); if (!applied) throw new System.ComponentModel.Win32Exception (Marshal.GetLastWin32Error (), "系统代理设置失败，请以管理员身份重试。"); }
-        public static void Disable() { var applied = ApplyToAllConnections (ProxyTypeDirect, null, null); WriteRegistry(false,String.Empty,String.Empty);NotifyChanged(); if (!applied) throw new System.ComponentModel.Win32Exception (Marshal.GetLastWin32Error (), "系统代理清理失败，请在系统设置中关闭代理。"); }
+        public static void Enable(Int32 port, IEnumerable<String> bypassDomains = null) { if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException("port", "代理端口必须在 1 到 65535 之间。"); var bypass = String.Join (";", (bypassDomains ?? DefaultBypassDomains()).Where (item => !String.IsNullOrWhiteSpace (item))); var server = "127.0.0.1:" + port.ToString(); var applied = ApplyToAllConnections (ProxyTypeDirect | ProxyTypeProxy, server, bypass); var error = Marshal.GetLastWin32Error (); WriteRegistry(true, server, bypass); NotifyChanged(); if (!applied) throw new System.ComponentModel.Win32Exception (error, "系统代理设置失败，请以管理员身份重试。"); }
+        public static void Disable() { var applied = ApplyToAllConnections (ProxyTypeDirect, null, null); var error = Marshal.GetLastWin32Error (); WriteRegistry(false,String.Empty,String.Empty);NotifyChanged(); if (!applied) throw new System.ComponentModel.Win32Exception (error, "系统代理清理失败，请在系统设置中关闭代理。"); }
         /// <summary>
-        /// "172.2*" covers 172.20 to 172.29 in one pattern.
+        /// Covers 172.16 to 172.31, one pattern for each second octet.
         /// </summary>
-        public static IEnumerable<String> DefaultBypassDomains() => new[]{"<local>","localhost","127.*","10.*","172.16.*","172.17.*","172.18.*","172.19.*","172.2*","172.30.*","172.31.*","192.168.*"};
+        public static IEnumerable<String> DefaultBypassDomains() => new[]{"<local>","localhost","127.*","10.*","172.16.*","172.17.*","172.18.*","172.19.*","172.20.*","172.21.*","172.22.*","172.23.*","172.24.*","172.25.*","172.26.*","172.27.*","172.28.*","172.29.*","172.30.*","172.31.*","192.168.*"};
         /// <summary>
         /// Every connection is attempted even after a failure; the result is true only if all of
         /// them succeeded.

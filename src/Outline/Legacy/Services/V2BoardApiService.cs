@@ -283,8 +283,15 @@ namespace Outline.Legacy.Services
                 {
                     var result = await RequestAsync(domain, path, method, form, authData, cancellationToken).ConfigureAwait(false);
                     // The domain that answered becomes current, so later calls through
-                    // RequestCurrentDomainAsync stick to it.
-                    CurrentBaseUrl = domain;
+                    // RequestCurrentDomainAsync stick to it, unless SetDomains has removed it
+                    // meanwhile.
+                    lock (_domainLock)
+                    {
+                        if (_domains.Contains(domain, StringComparer.OrdinalIgnoreCase))
+                        {
+                            CurrentBaseUrl = domain;
+                        }
+                    }
                     return result;
                 }
                 catch (HostedApiException exception)
