@@ -374,7 +374,9 @@ namespace Outline.Legacy.Services
             }
             if (attemptTimeoutMilliseconds != 0)
             {
-                if (!exactCandidates || attemptTimeoutMilliseconds < 500 || attemptTimeoutMilliseconds > 24000)
+                if (!exactCandidates ||
+                    attemptTimeoutMilliseconds < HostedFallbackService.MinimumExactAttemptMilliseconds ||
+                    attemptTimeoutMilliseconds > HostedFallbackService.MaximumExactAttemptMilliseconds)
                 {
                     throw new ArgumentOutOfRangeException("attemptTimeoutMilliseconds");
                 }

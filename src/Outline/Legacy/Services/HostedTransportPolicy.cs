@@ -39,8 +39,6 @@ namespace Outline.Legacy.Services
 
     internal sealed class HostedFallbackCandidateSession
     {
-        private const int DirectReserveMilliseconds = 3000;
-        private const int RefreshReserveMilliseconds = 1000;
         private readonly Func<long> _elapsedMilliseconds;
         private readonly int _totalMilliseconds;
         private readonly int _directReserveMilliseconds;
@@ -48,7 +46,11 @@ namespace Outline.Legacy.Services
         private int _refreshReserved;
 
         internal HostedFallbackCandidateSession()
-            : this(CreateStopwatchClock(), 45000, DirectReserveMilliseconds, RefreshReserveMilliseconds)
+            : this(
+                CreateStopwatchClock(),
+                HostedFallbackService.ValidatedGetPlanTimeoutMilliseconds,
+                HostedFallbackService.DirectReserveMilliseconds,
+                HostedFallbackService.RefreshReserveMilliseconds)
         {
         }
 
@@ -117,7 +119,11 @@ namespace Outline.Legacy.Services
         {
             // A refresh needs its own reserve plus one minimum 500 ms attempt and its 25 ms margin
             // left afterwards. With the defaults that is 1525 ms of built-in budget.
-            get { return RemainingBuiltInMilliseconds >= _refreshReserveMilliseconds + 500 + 25; }
+            get
+            {
+                return RemainingBuiltInMilliseconds >= _refreshReserveMilliseconds +
+                    HostedFallbackService.MinimumExactAttemptMilliseconds + HostedFallbackService.ExactAttemptIpcGraceMilliseconds;
+            }
         }
 
         internal bool CanAttemptOrigin
@@ -150,16 +156,17 @@ namespace Outline.Legacy.Services
             // Leaves room for one minimum attempt, plus the refresh reserve while a refresh is
             // still unclaimed. The result is clamped to 1..5000, the same range
             // CreateCoreStartupCancellationSource accepts.
-            var reserve = 500 + 25 + (IsRefreshAvailable ? _refreshReserveMilliseconds : 0);
+            var reserve = HostedFallbackService.MinimumExactAttemptMilliseconds + HostedFallbackService.ExactAttemptIpcGraceMilliseconds +
+                (IsRefreshAvailable ? _refreshReserveMilliseconds : 0);
             var allocated = Math.Max(1, RemainingBuiltInMilliseconds - reserve);
-            return Math.Min(5000, allocated);
+            return Math.Min(HostedFallbackService.CoreStartupReserveMilliseconds, allocated);
         }
 
         internal CancellationTokenSource CreateCoreStartupCancellationSource(
             CancellationToken cancellationToken,
             int startupTimeoutMilliseconds)
         {
-            if (startupTimeoutMilliseconds <= 0 || startupTimeoutMilliseconds > 5000)
+            if (startupTimeoutMilliseconds <= 0 || startupTimeoutMilliseconds > HostedFallbackService.CoreStartupReserveMilliseconds)
             {
                 throw new ArgumentOutOfRangeException("startupTimeoutMilliseconds");
             }
@@ -182,12 +189,14 @@ namespace Outline.Legacy.Services
             var usableBudget = Math.Max(0, RemainingBuiltInMilliseconds - refreshReserve);
             // Each remaining slot gives up 25 ms so the attempts together stay inside the usable
             // budget after task switching between them.
-            var contextSwitchReserve = 25L * remainingExactSlots;
+            var contextSwitchReserve = HostedFallbackService.ExactAttemptIpcGraceMilliseconds * remainingExactSlots;
             // Example: 20000 ms usable and 3 slots gives (20000 - 75) / 3 = 6641 ms per attempt.
             // The result is then clamped to 500..24000, so a nearly spent budget still yields 500
             // ms and may overrun what remains.
             var perCandidate = (int)(Math.Max(0L, usableBudget - contextSwitchReserve) / remainingExactSlots);
-            return Math.Max(500, Math.Min(24000, perCandidate));
+            return Math.Max(
+                HostedFallbackService.MinimumExactAttemptMilliseconds,
+                Math.Min(HostedFallbackService.MaximumExactAttemptMilliseconds, perCandidate));
         }
 
         internal CancellationTokenSource CreateRefreshCancellationSource(CancellationToken cancellationToken)
@@ -196,7 +205,7 @@ namespace Outline.Legacy.Services
             var remaining = RemainingBuiltInMilliseconds;
             // The refresh gets at most its reserve and leaves 500 ms for an attempt after it.
             // Example: 1200 ms remaining gives min(1000, 700) = 700.
-            var timeout = Math.Min(_refreshReserveMilliseconds, Math.Max(0, remaining - 500));
+            var timeout = Math.Min(_refreshReserveMilliseconds, Math.Max(0, remaining - HostedFallbackService.MinimumExactAttemptMilliseconds));
             // CancelAfter(0) would cancel at once, so 1 ms is the floor.
             source.CancelAfter(Math.Max(1, timeout));
             return source;
@@ -206,7 +215,8 @@ namespace Outline.Legacy.Services
             CancellationToken cancellationToken,
             int attemptTimeoutMilliseconds)
         {
-            if (attemptTimeoutMilliseconds < 500 || attemptTimeoutMilliseconds > 24000)
+            if (attemptTimeoutMilliseconds < HostedFallbackService.MinimumExactAttemptMilliseconds ||
+                attemptTimeoutMilliseconds > HostedFallbackService.MaximumExactAttemptMilliseconds)
             {
                 throw new ArgumentOutOfRangeException("attemptTimeoutMilliseconds");
             }
@@ -214,7 +224,7 @@ namespace Outline.Legacy.Services
             var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // Adds the same 25 ms margin that AllocateExactAttemptTimeout took per slot, but never
             // past what remains before the direct reserve.
-            var timeout = Math.Min(RemainingBuiltInMilliseconds, attemptTimeoutMilliseconds + 25);
+            var timeout = Math.Min(RemainingBuiltInMilliseconds, attemptTimeoutMilliseconds + HostedFallbackService.ExactAttemptIpcGraceMilliseconds);
             source.CancelAfter(Math.Max(1, timeout));
             return source;
         }
