@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using BrandConfig = Outline.Legacy.Services.BrandConfig;
-using JsonHelper = Outline.Legacy.Services.JsonHelper;
 using Outline.Legacy.Models;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
