@@ -216,7 +216,7 @@ namespace OutlineLegacy
         {
             try
             {
-                // Recreates the directories before writing. Any failure is swallowed so the crash
+                // Recreates the log directory before writing. Any failure is swallowed so the crash
                 // handlers never throw.
                 Directory.CreateDirectory(LegacyPaths.LogDirectory);
                 File.AppendAllText(Path,
